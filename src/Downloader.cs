@@ -140,7 +140,7 @@ namespace AutoUpdate
 					}
 				}
 				string saveDevName = asciiEncoding.GetString(readData, 7, cnt - 7);
-				if(saveDevName.Length < 5 ||  devName.Substring(0, 5) != saveDevName.Substring(0, 5)){
+				if(saveDevName.Length < 5 || devName.Length < 5 || devName.Substring(0, 5) != saveDevName.Substring(0, 5)){
 				
 					Console.WriteLine("Connected device is different then project!\nConnected device name: " + connectedDevName);
 					Console.WriteLine("Device name readed from flash: " + saveDevName);
@@ -662,8 +662,9 @@ namespace AutoUpdate
 				fs = null;
 			}
 			if(fs != null){
-				// Up to 16 bytes of version.hex fill bytes 2..17; with no file they are zeroed. A
-				// short file leaves the rest of the buffer unchanged.
+				// Up to 16 bytes of version.hex fill bytes 2..17; a short file is zero-padded and
+				// with no file they are zeroed.
+				Array.Clear(writeData, 2, 16);
 				fs.Read(writeData, 2, 16);
 				fs.Close();
 			}else{

@@ -59,10 +59,10 @@ namespace AutoUpdate
 				comPort = args[pos++];
 				isServer = false;
 				if (comPort == "TCP") {
-					// Mode is compared case-sensitively, so only "Client" or "Server" is accepted.
-					if (args[pos] == "Client") {
+					// Mode is compared in any case, so "client" and "Client" are both accepted.
+					if (string.Equals(args[pos], "Client", StringComparison.OrdinalIgnoreCase)) {
 						isServer = false;
-					} else if (args[pos] == "Server") {
+					} else if (string.Equals(args[pos], "Server", StringComparison.OrdinalIgnoreCase)) {
 						isServer = true;
 					} else {
 						throw new Exception();
