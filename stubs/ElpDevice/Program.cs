@@ -41,10 +41,20 @@ namespace ElpDevice
 			int refusedMode = -1;
 			Directory.CreateDirectory(folder);
 			
-			Console.WriteLine("Device opening " + comPort);
-			while(!SerialCom.Open(comPort, localAddr, remoteAddr, port, isServer, MainClass.Boudrate[comSpeed], 1000)){
-				Thread.Sleep(100);
+			// Waits for the link, as a TCP client waits for the program to listen.
+			void Open(uint speed){
+				while(!SerialCom.Open(comPort, localAddr, remoteAddr, port, isServer, speed, 1000)){
+					Thread.Sleep(100);
+				}
 			}
+			// Starts the file of a mode of command 127, empty.
+			void Start(int mode){
+				current = Path.Combine(folder, fileNames[mode]);
+				File.WriteAllBytes(current, new byte[0]);
+			}
+			
+			Console.WriteLine("Device opening " + comPort);
+			Open(MainClass.Boudrate[comSpeed]);
 			byte[] frame = new byte[265];
 			while(true){
 				uint length = SerialCom.Recive(ref frame);
@@ -64,9 +74,7 @@ namespace ElpDevice
 				}else if(command == 126){
 					SerialCom.Close();
 					Console.WriteLine("Speed " + MainClass.Boudrate[mode]);
-					while(!SerialCom.Open(comPort, localAddr, remoteAddr, port, isServer, MainClass.Boudrate[mode], 1000)){
-						Thread.Sleep(100);
-					}
+					Open(MainClass.Boudrate[mode]);
 					continue;
 				}else if(command == 125){
 					File.WriteAllBytes(Path.Combine(folder, "version.hex"), frame[2..18]);
@@ -78,8 +86,7 @@ namespace ElpDevice
 						refusedMode = mode;
 						reply = new byte[]{devAddr, 255, 4};
 					}else{
-						current = Path.Combine(folder, fileNames[mode]);
-						File.WriteAllBytes(current, new byte[0]);
+						Start(mode);
 					}
 				}else if(mode == 1 && current != null){
 					using(FileStream fs = new FileStream(current, FileMode.Append)){
@@ -92,8 +99,7 @@ namespace ElpDevice
 						Console.WriteLine("Unlocked");
 						password = null;
 						if(refusedMode >= 0){
-							current = Path.Combine(folder, fileNames[refusedMode]);
-							File.WriteAllBytes(current, new byte[0]);
+							Start(refusedMode);
 						}
 					}else{
 						reply = new byte[]{devAddr, 255, 3};
