@@ -172,7 +172,10 @@ namespace AutoUpdate
 				}
 				
 				try{
-					SerialCom.Open(comPort, localAddr, remoteAddr, port, isServer, MainClass.Boudrate[comSpeed], comDelay);
+					if(!SerialCom.Open(comPort, localAddr, remoteAddr, port, isServer, MainClass.Boudrate[comSpeed], comDelay)){
+						Console.WriteLine("Can't open " + comPort +  " port!\nPlease check connection.");
+						return;
+					}
 				}catch(Exception xcp){
 					Console.WriteLine(xcp.Message);
 					return;
@@ -227,6 +230,18 @@ namespace AutoUpdate
 						Console.WriteLine("Can't set software download mode on device!");
 						return;
 					}
+					// Unlocked: download mode is requested again.
+					if (readData[1] < 128) {
+						writeData[2] = 0;
+						SerialCom.Send(writeData, 3);
+						rslt = SerialCom.Recive(ref readData);
+						if (rslt != 3 || (readData[1]>=128)) {
+							finishTransmition();
+							fs.Close();
+							Console.WriteLine("Can't set software download mode on device!");
+							return;
+						}
+					}
 				}
 				// Still locked after the command-line password, so the user is asked and mode 0 is
 				// requested again.
@@ -235,13 +250,13 @@ namespace AutoUpdate
 					Console.Write("Enter password:");
 					int tmpInt;
 					do{
-						// Reads until carriage return; the line feed that follows stays in the
-						// input buffer.
+						// Reads until carriage return or the end of input; the line feed that
+						// follows stays in the input buffer.
 						tmpInt = Console.Read();
-						if (tmpInt != 13) {
+						if (tmpInt != 13 && tmpInt != -1) {
 							devPass += (char)tmpInt;
 						}
-					}while(tmpInt != 13);
+					}while(tmpInt != 13 && tmpInt != -1);
 					writeData[0] = devAddr;
 					writeData[1] = 127;
 					writeData[2] = 15;
@@ -478,12 +493,35 @@ namespace AutoUpdate
 							Console.WriteLine("Can't set variables descriptions download mode on device!");
 							return;
 						}
+						// Unlocked: variables descriptions download mode is requested again.
+						if (readData[1] < 128) {
+							writeData[2] = 5;
+							SerialCom.Send(writeData, 3);
+							rslt = SerialCom.Recive(ref readData);
+							if (rslt != 3 || (readData[1]>=128)) {
+								finishTransmition();
+								fs.Close();
+								Console.WriteLine("Can't set variables descriptions download mode on device!");
+								return;
+							}
+						}
 					}
 					if(readData[1]>128 && (readData[2] == 4 || readData[2] == 3)){
 						writeData[0] = devAddr;
 						writeData[1] = 127;
 						writeData[2] = 15;
-						// devPass is null here when the user was never prompted.
+						// The user is asked here when no password was typed earlier in this run.
+						if(devPass == null){
+							devPass = "";
+							Console.Write("Enter password:");
+							int tmpInt;
+							do{
+								tmpInt = Console.Read();
+								if (tmpInt != 13 && tmpInt != -1) {
+									devPass += (char)tmpInt;
+								}
+							}while(tmpInt != 13 && tmpInt != -1);
+						}
 						for (cnt = 0; cnt < devPass.Length && cnt < 8; cnt++) {
 							writeData[cnt + 3] = (byte)devPass[cnt];
 						}

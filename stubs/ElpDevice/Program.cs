@@ -19,8 +19,9 @@ namespace ElpDevice
 		static void Main(string[] args)
 		{
 			if(args.Length < 10){
-				Console.WriteLine("use: ElpDevice com_port mode local_addr remote_addr port com_speed dev_addr model flash_model folder [password]");
+				Console.WriteLine("use: ElpDevice com_port mode local_addr remote_addr port com_speed dev_addr model flash_model folder [password [locked_modes]]");
 				Console.WriteLine("mode is server or client for TCP; give - for what the link doesn't use");
+				Console.WriteLine("locked_modes are the modes of command 127 that the password locks, 05 by default");
 				return;
 			}
 			string comPort = args[0];
@@ -35,10 +36,10 @@ namespace ElpDevice
 			byte devAddr = byte.Parse(args[6]);
 			string folder = args[9];
 			byte[] password = args.Length > 10 ? Padded(args[10], 8) : null;
+			string lockedModes = args.Length > 11 ? args[11] : "05";
 			// Files by the mode of command 127 that starts them.
 			string[] fileNames = new string[]{"project.hex", null, "regsdefvals.hex", "alarms.hex", null, "regsdescr.hex", null, "menuctrl.hex"};
 			string current = null;
-			int refusedMode = -1;
 			Directory.CreateDirectory(folder);
 			
 			// Waits for the link, as a TCP client waits for the program to listen.
@@ -82,8 +83,7 @@ namespace ElpDevice
 				}else if(command != 127){
 					reply = new byte[]{devAddr, (byte)(command | 0x80), 1};
 				}else if(mode < fileNames.Length && fileNames[mode] != null){
-					if(password != null && (mode == 0 || mode == 5)){
-						refusedMode = mode;
+					if(password != null && lockedModes.Contains(mode.ToString())){
 						reply = new byte[]{devAddr, 255, 4};
 					}else{
 						Start(mode);
@@ -97,10 +97,8 @@ namespace ElpDevice
 				}else if(mode == 15 && password != null){
 					if(Convert.ToHexString(frame, 3, 8) == Convert.ToHexString(password)){
 						Console.WriteLine("Unlocked");
+						// Unlocked, but not in download mode until the mode is asked for again.
 						password = null;
-						if(refusedMode >= 0){
-							Start(refusedMode);
-						}
 					}else{
 						reply = new byte[]{devAddr, 255, 3};
 					}
