@@ -222,7 +222,7 @@ namespace AutoUpdate
 					for (; cnt < 8; cnt++) {
 						writeData[cnt + 3] = 0;
 					}
-					SerialCom.Send(writeData, (uint)(3 + 8));
+					SerialCom.Send(writeData, 3 + 8);
 					rslt = SerialCom.Recive(ref readData);
 					if (rslt != 3 || (readData[1]>=128 && readData[2]!=3)) {
 						finishTransmition();
@@ -266,7 +266,7 @@ namespace AutoUpdate
 					for (; cnt < 8; cnt++) {
 						writeData[cnt + 3] = 0;
 					}
-					SerialCom.Send(writeData, (uint)(3 + 8));
+					SerialCom.Send(writeData, 3 + 8);
 					rslt = SerialCom.Recive(ref readData);
 					if (rslt != 3 || (readData[1]>=128)) {
 						finishTransmition();
@@ -485,7 +485,7 @@ namespace AutoUpdate
 						for (; cnt < 8; cnt++) {
 							writeData[cnt + 3] = 0;
 						}
-						SerialCom.Send(writeData, (uint)(3 + 8));
+						SerialCom.Send(writeData, 3 + 8);
 						rslt = SerialCom.Recive(ref readData);
 						if (rslt != 3 || (readData[1]>=128 && readData[2]!=3)) {
 							finishTransmition();
@@ -528,7 +528,7 @@ namespace AutoUpdate
 						for (; cnt < 8; cnt++) {
 							writeData[cnt + 3] = 0;
 						}
-						SerialCom.Send(writeData, (uint)(3 + 8));
+						SerialCom.Send(writeData, 3 + 8);
 						rslt = SerialCom.Recive(ref readData);
 						if (rslt != 3 || (readData[1]>=128)) {
 							finishTransmition();
@@ -674,7 +674,7 @@ namespace AutoUpdate
 					writeData[cnt + 3] = 0;
 				}
 				do {
-					SerialCom.Send(writeData, (uint)(3 + 8));
+					SerialCom.Send(writeData, 3 + 8);
 					rslt = SerialCom.Recive(ref readData);
 					if (rslt != 3 || (readData[1]>=128)) {
 						fail_cnt++;
