@@ -294,12 +294,12 @@ namespace AutoUpdate
 				writeData[2] = 1;
 				// A short final read sends a shorter frame. The same frame is resent until
 				// acknowledged; three failures in a row abort.
-				int readedBits = fs.Read(writeData, 3, 256);
-				totalBytes += readedBits;
+				int readedBytes = fs.Read(writeData, 3, 256);
+				totalBytes += readedBytes;
 				
 				fail_cnt = 0;
 				do{
-					SerialCom.Send(writeData, (uint)(3 + readedBits));
+					SerialCom.Send(writeData, (uint)(3 + readedBytes));
 					rslt = SerialCom.Recive(ref readData);
 					if (rslt != 3 || readData[1]>=128 || readData[2] == 255) {
 						fail_cnt ++;
@@ -349,11 +349,11 @@ namespace AutoUpdate
 				writeData[0] = devAddr;
 				writeData[1] = 127;
 				writeData[2] = 1;
-				int readedBits = fs.Read(writeData, 3, 256);
-				totalBytes += readedBits;
+				int readedBytes = fs.Read(writeData, 3, 256);
+				totalBytes += readedBytes;
 				
 				do{
-					SerialCom.Send(writeData, (uint)(3 + readedBits));
+					SerialCom.Send(writeData, (uint)(3 + readedBytes));
 					rslt = SerialCom.Recive(ref readData);
 					if (rslt != 3 || readData[1]>=128 || readData[2] == 255) {
 						fail_cnt ++;
@@ -407,11 +407,11 @@ namespace AutoUpdate
 					writeData[0] = devAddr;
 					writeData[1] = 127;
 					writeData[2] = 1;
-					int readedBits = fs.Read(writeData, 3, 256);
-					totalBytes += readedBits;
+					int readedBytes = fs.Read(writeData, 3, 256);
+					totalBytes += readedBytes;
 					
 					do{
-						SerialCom.Send(writeData, (uint)(3 + readedBits));
+						SerialCom.Send(writeData, (uint)(3 + readedBytes));
 						rslt = SerialCom.Recive(ref readData);
 						if (rslt != 3 || readData[1]>=128 || readData[2] == 255) {
 							fail_cnt ++;
@@ -556,11 +556,11 @@ namespace AutoUpdate
 					writeData[0] = devAddr;
 					writeData[1] = 127;
 					writeData[2] = 1;
-					int readedBits = fs.Read(writeData, 3, 256);
-					totalBytes += readedBits;
+					int readedBytes = fs.Read(writeData, 3, 256);
+					totalBytes += readedBytes;
 					
 					do{
-						SerialCom.Send(writeData, (uint)(3 + readedBits));
+						SerialCom.Send(writeData, (uint)(3 + readedBytes));
 						rslt = SerialCom.Recive(ref readData);
 						if (rslt != 3 || readData[1]>=128 || readData[2] == 255) {
 							fail_cnt ++;
@@ -623,11 +623,11 @@ namespace AutoUpdate
 					writeData[0] = devAddr;
 					writeData[1] = 127;
 					writeData[2] = 1;
-					int readedBits = fs.Read(writeData, 3, 256);
-					totalBytes += readedBits;
+					int readedBytes = fs.Read(writeData, 3, 256);
+					totalBytes += readedBytes;
 					
 					do{
-						SerialCom.Send(writeData, (uint)(3 + readedBits));
+						SerialCom.Send(writeData, (uint)(3 + readedBytes));
 						rslt = SerialCom.Recive(ref readData);
 						if (rslt != 3 || readData[1]>=128 || readData[2] == 255) {
 							fail_cnt ++;
