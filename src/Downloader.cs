@@ -32,19 +32,19 @@ namespace AutoUpdate
 		
 		private bool oldDevice;
 		
-		public Downloader(string cp, bool isS, string la, string ra, int p, int cs, int cd, byte da, string dm, string pas)
+		public Downloader(string comPort, bool isServer, string localAddr, string remoteAddr, int port, int comSpeed, int comDelay, byte devAddr, string devName, string pass)
 		{
-			this.comPort = cp;
-			this.isServer =isS;
-			this.localAddr = la;
-			this.remoteAddr = ra;
-			this.port = p;
+			this.comPort = comPort;
+			this.isServer =isServer;
+			this.localAddr = localAddr;
+			this.remoteAddr = remoteAddr;
+			this.port = port;
 			// Index into MainClass.Boudrate, not a bit rate.
-			this.comSpeed = (uint)cs;
-			this.comDelay = cd;
-			this.devAddr = da;
-			this.devName = dm;
-			this.pass = pas;
+			this.comSpeed = (uint)comSpeed;
+			this.comDelay = comDelay;
+			this.devAddr = devAddr;
+			this.devName = devName;
+			this.pass = pass;
 			
 			projFilename = "project.hex";
 			defvalsFileName = "regsdefvals.hex";
